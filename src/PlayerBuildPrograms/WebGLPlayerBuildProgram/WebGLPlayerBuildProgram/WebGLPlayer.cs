@@ -331,7 +331,7 @@ namespace WebGLPlayerBuildProgram
         {
             m_DataFiles[$"{WebGLBuildToolsDir}/data/unity_default_resources"] = "Resources/unity_default_resources";
             m_DataFiles[$"{PlayerBuildConfig.StagingArea + "/Data/Resources/unity_builtin_extra"}"] = "Data/Resources/unity_builtin_extra";
-            NPath dataTmp = new DataAssembler().Setup(path: $"{m_Artifacts}/webgl.data", dataFiles: m_DataFiles);
+            NPath dataTmp = new DataAssembler().Setup($"{m_Artifacts}/webgl.data", m_DataFiles);
             yield return SetupPostProcessBuildFile(dataTmp);
         }
 
@@ -365,7 +365,7 @@ namespace WebGLPlayerBuildProgram
                 path: $"{input}.unmarked",
                 source: input);
 
-            return GzipMarker.Setup(compressedSource: compressed, path: output);
+            return GzipMarker.Setup(compressed, output);
         }
 
         private NPath SetupCompression(NPath input, NPath output)

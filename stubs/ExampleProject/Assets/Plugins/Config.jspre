@@ -1,0 +1,2 @@
+// Runs before the framework starts.
+Module.exampleSetting = "set by Config.jspre";

@@ -1,0 +1,1 @@
+mergeInto(LibraryManager.library, { Hello: function () { console.log("Hello from Hello.jslib"); } });
