@@ -116,6 +116,9 @@ namespace Bee.NativeProgramSupport
             return new BuiltNativeProgram { Paths = paths.ToArray() };
         }
 
+        // Emscripten's symbol map writes the bytes of a name that are not ASCII as \xx.
+        static string Escape(string name) => string.Concat(Encoding.UTF8.GetBytes(name).Select(b => b < 128 ? $"{(char)b}" : $"\\{b:x2}"));
+
         void Link(List<string> flags, List<NPath> paths)
         {
             var script = new StringBuilder($"// emcc {string.Join(" ", flags)}\n");
@@ -127,7 +130,7 @@ namespace Bee.NativeProgramSupport
             foreach (var path in paths.Skip(1))
             {
                 if (path.Extension == "symbols")
-                    path.WriteAllText(string.Join("\n", staticLibraries.Select((library, index) => $"{index}:{library.Path.FileNameWithoutExtension}")));
+                    path.WriteAllText(string.Join("\n", staticLibraries.Select((library, index) => $"{index}:{Escape(library.Path.FileNameWithoutExtension)}")));
                 else if (path.Extension == "js")
                     path.WriteAllText("// pthread worker: runs the script that it is sent\nself.onmessage = function (e) { importScripts(e.data.urlOrBlob); };\n");
                 else
