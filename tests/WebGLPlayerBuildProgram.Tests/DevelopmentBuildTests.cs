@@ -15,7 +15,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void MissingTemplateFolderIsPrintedWithExitCodeOne()
         {
-            var build = new ExampleBuild(input => input["WebGLPlayerBuildConfig"]["templatePath"] = "NoSuchTemplate");
+            var build = new ExampleBuild("{ \"templatePath\": \"NoSuchTemplate\" }");
 
             Assert.Equal(1, build.ExitCode);
             Assert.Contains("NoSuchTemplate", build.Output);
@@ -65,12 +65,8 @@ namespace WebGLPlayerBuildProgram.Tests
         public void LoaderAndTemplateGetTheBuildsVariables()
         {
             var build = ExampleBuild.Run(
-                input =>
-                {
-                    input["WebGLPlayerBuildConfig"]["templatePath"] = "%PWD%/Template";
-                    input["WebGLPlayerBuildConfig"]["templateCustomKeys"] = JsonNode.Parse("[{ \"key\": \"GREETING\", \"value\": \"Hi 'there'\" }]");
-                },
-                dir =>
+                "{ \"templatePath\": \"%PWD%/Template\", \"templateCustomKeys\": [{ \"key\": \"GREETING\", \"value\": \"Hi 'there'\" }] }",
+                prepare: dir =>
                 {
                     Directory.CreateDirectory($"{dir}/Template/Data");
                     File.WriteAllText($"{dir}/Template/index.html", "{{{ PRODUCT_NAME }}}|{{{ LOADER_FILENAME }}}|{{{ GREETING }}}|{{{ WIDTH * 2 }}}");

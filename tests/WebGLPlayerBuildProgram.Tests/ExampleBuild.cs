@@ -7,8 +7,9 @@ using Xunit;
 
 namespace WebGLPlayerBuildProgram.Tests
 {
-    // Copies the example project to a temporary folder, changes its input data, and builds it as the README does:
-    // the built program as a child process, with the stand-in libraries' folder as its first argument.
+    // Copies the example project to a temporary folder, changes its input data (the WebGL settings given as JSON, the
+    // kind of build, and what changeInput does), and builds it as the README does: the built program as a child
+    // process, with the stand-in libraries' folder as its first argument.
     class ExampleBuild
     {
         static readonly string s_Repo = FindRepo(AppContext.BaseDirectory);
@@ -18,7 +19,7 @@ namespace WebGLPlayerBuildProgram.Tests
         public readonly int ExitCode;
         public readonly string Output;
 
-        public ExampleBuild(Action<JsonNode> changeInput = null, Action<string> prepare = null)
+        public ExampleBuild(string settings = "{}", bool development = true, Action<JsonNode> changeInput = null, Action<string> prepare = null)
         {
             var example = $"{s_Repo}/stubs/ExampleProject";
             foreach (var file in new[] { "StagingArea", "Assets" }.SelectMany(dir => Directory.GetFiles($"{example}/{dir}", "*", SearchOption.AllDirectories)))
@@ -29,6 +30,12 @@ namespace WebGLPlayerBuildProgram.Tests
             }
 
             var input = JsonNode.Parse(File.ReadAllText($"{example}/BuildInput.json").Replace("%PWD%/..", $"{s_Repo}/stubs"));
+            input["PlayerBuildConfig"]["Development"] = development;
+            foreach (var (key, value) in JsonNode.Parse(settings).AsObject())
+                input["WebGLPlayerBuildConfig"][key] = value.DeepClone();
+            input["PlayerBuildConfig"]["Development"] = development;
+            foreach (var (key, value) in JsonNode.Parse(settings).AsObject())
+                input["WebGLPlayerBuildConfig"][key] = value.DeepClone();
             changeInput?.Invoke(input);
             File.WriteAllText($"{Dir}/BuildInput.json", input.ToJsonString());
             prepare?.Invoke(Dir);
@@ -48,18 +55,12 @@ namespace WebGLPlayerBuildProgram.Tests
         }
 
         // Builds and checks that the build succeeded.
-        public static ExampleBuild Run(Action<JsonNode> changeInput = null, Action<string> prepare = null)
+        public static ExampleBuild Run(string settings = "{}", bool development = true, Action<JsonNode> changeInput = null, Action<string> prepare = null)
         {
-            var build = new ExampleBuild(changeInput, prepare);
+            var build = new ExampleBuild(settings, development, changeInput, prepare);
             Assert.True(build.ExitCode == 0, build.Output);
             return build;
         }
-
-        public static Action<JsonNode> Release(Action<JsonNode> changeInput = null) => input =>
-        {
-            input["PlayerBuildConfig"]["Development"] = false;
-            changeInput?.Invoke(input);
-        };
 
         public string BuildFile(string name) => $"{Dir}/Builds/ExampleGame/Build/{name}";
         public string Text(string path) => File.ReadAllText($"{Dir}/{path}");

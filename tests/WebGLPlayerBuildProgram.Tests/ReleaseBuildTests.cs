@@ -18,13 +18,12 @@ namespace WebGLPlayerBuildProgram.Tests
         static readonly string[] s_Uncompressed = { $"{Artifacts}/webgl.data", $"{Artifacts}/build/Release/build.framework.js", $"{Artifacts}/build/Release/build.wasm" };
 
         // Brotli, with minified symbols and two plugin libraries whose names the symbols file shows.
-        static readonly ExampleBuild s_Brotli = ExampleBuild.Run(
-            ExampleBuild.Release(input =>
+        static readonly ExampleBuild s_Brotli = ExampleBuild.Run("{ \"debugSymbolMode\": \"Minified\" }", false,
+            input =>
             {
-                input["WebGLPlayerBuildConfig"]["debugSymbolMode"] = "Minified";
                 input["PluginsData"]["Plugins"].AsArray().Add(JsonNode.Parse("{ \"AssetPath\": \"Assets/Plugins/_ZN4Game4mainEv.a\" }"));
                 input["PluginsData"]["Plugins"].AsArray().Add(JsonNode.Parse("{ \"AssetPath\": \"Assets/Plugins/café.a\" }"));
-            }),
+            },
             dir =>
             {
                 File.WriteAllText($"{dir}/Assets/Plugins/_ZN4Game4mainEv.a", "main");
@@ -50,7 +49,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void GzipFilesCarryTheCommentAndTheContent()
         {
-            var build = ExampleBuild.Run(ExampleBuild.Release(input => input["WebGLPlayerBuildConfig"]["compressionFormat"] = "Gzip"));
+            var build = ExampleBuild.Run("{ \"compressionFormat\": \"Gzip\" }", false);
 
             foreach (var (compressed, uncompressed) in new[] { "ExampleGame.data.gz", "ExampleGame.framework.js.gz", "ExampleGame.wasm.gz" }.Zip(s_Uncompressed))
             {
@@ -64,12 +63,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void FileNamesFollowTheFallbackAndHashSettings()
         {
-            var build = ExampleBuild.Run(ExampleBuild.Release(input =>
-            {
-                input["WebGLPlayerBuildConfig"]["compressionFormat"] = "Gzip";
-                input["WebGLPlayerBuildConfig"]["decompressionFallback"] = true;
-                input["WebGLPlayerBuildConfig"]["nameFilesAsHashes"] = true;
-            }));
+            var build = ExampleBuild.Run("{ \"compressionFormat\": \"Gzip\", \"decompressionFallback\": true, \"nameFilesAsHashes\": true }", false);
 
             var names = Directory.GetFiles($"{build.Dir}/Builds/ExampleGame/Build").Select(Path.GetFileName).ToArray();
             Assert.Equal(4, names.Length);

@@ -9,13 +9,6 @@ namespace WebGLPlayerBuildProgram.Tests
     // Each WebGL setting, seen in the link's emcc line, the game assembly inside the code file, the data file and the loader.
     public class WebGLSettingsTests
     {
-        static ExampleBuild Build(string settings, bool development = true) => ExampleBuild.Run(input =>
-        {
-            input["PlayerBuildConfig"]["Development"] = development;
-            foreach (var (key, value) in JsonNode.Parse(settings).AsObject())
-                input["WebGLPlayerBuildConfig"][key] = value.DeepClone();
-        });
-
         static string Read(ExampleBuild build, string file) => File.ReadAllText(build.BuildFile(file));
         static string Emcc(ExampleBuild build) => Read(build, "ExampleGame.framework.js").Split('\n')[0];
 
@@ -25,7 +18,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [InlineData("FullWithStacktrace", false, "-s DISABLE_EXCEPTION_CATCHING=0", "\"EnableStacktrace\":true,\"EmitNullChecks\":true,\"EnableArrayBoundsCheck\":true")]
         public void ExceptionSupportChoosesTheLoggerCatchingAndChecks(string mode, bool logger, string catching, string checks)
         {
-            var build = Build($"{{ \"exceptionMode\": \"{mode}\" }}");
+            var build = ExampleBuild.Run($"{{ \"exceptionMode\": \"{mode}\" }}");
 
             Assert.Contains(catching, Emcc(build));
             Assert.Contains(checks, Read(build, "ExampleGame.wasm"));
@@ -42,7 +35,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [InlineData("GeometricGrowth", "-s MAXIMUM_MEMORY=2147418112 -s ALLOW_MEMORY_GROWTH=1", "-s MEMORY_GROWTH_GEOMETRIC_STEP=0.2 -s MEMORY_GROWTH_GEOMETRIC_CAP=100663296")]
         public void MemoryGrowthModeGivesItsSettings(string mode, string maximum, string growth)
         {
-            var emcc = Emcc(Build($"{{ \"memoryGrowthMode\": \"{mode}\" }}"));
+            var emcc = Emcc(ExampleBuild.Run($"{{ \"memoryGrowthMode\": \"{mode}\" }}"));
 
             Assert.Contains("-s INITIAL_MEMORY=33554432 " + maximum, emcc);
             Assert.Equal(growth ?? "", string.Join(" ", emcc.Split(" -s ").Where(setting => setting.StartsWith("MEMORY_GROWTH_")).Select(setting => "-s " + setting)));
@@ -51,7 +44,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void ThreadsAddTheWorkerAndTheMultithreadedModules()
         {
-            var build = Build("{ \"threadsSupport\": true }");
+            var build = ExampleBuild.Run("{ \"threadsSupport\": true }");
 
             Assert.Contains("-pthread", Emcc(build));
             Assert.Contains("-s ENVIRONMENT=web,worker -lidbfs.js -s DEMANGLE_SUPPORT=1 -s PTHREAD_POOL_SIZE=8 -s PROXY_TO_PTHREAD=0", Emcc(build));
@@ -63,7 +56,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void AsmJsHasAMemoryFileAndNoWasm()
         {
-            var build = Build("{ \"useWasm\": false }");
+            var build = ExampleBuild.Run("{ \"useWasm\": false }");
 
             Assert.Contains("--memory-init-file 1 ", Emcc(build));
             Assert.Contains("-s INITIAL_MEMORY=268435456 ", Emcc(build));
@@ -79,7 +72,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [InlineData("{ \"modulesDirectory\": \"lib/modules\" }", true, "--memory-init-file 0 -O1 -g2", "modules")]
         public void ModulesFolderFollowsTheBuildKind(string settings, bool development, string optimisation, string modules)
         {
-            var build = Build(settings, development);
+            var build = ExampleBuild.Run(settings, development);
 
             Assert.StartsWith("// emcc " + optimisation, Emcc(build));
             var code = Read(build, "ExampleGame.wasm");
@@ -89,11 +82,8 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void AdditionalCppFilesAndLinkerArgumentsReachTheBuild()
         {
-            var build = ExampleBuild.Run(input =>
-            {
-                input["Il2CppConfig"]["AdditionalCppFiles"] = new JsonArray("Assets/Plugins/Extra.cpp");
-                input["WebGLPlayerBuildConfig"]["emscriptenLinkerArgs"] = "-s EXTRA=1";
-            });
+            var build = ExampleBuild.Run("{ \"emscriptenLinkerArgs\": \"-s EXTRA=1\" }",
+                changeInput: input => input["Il2CppConfig"]["AdditionalCppFiles"] = new JsonArray("Assets/Plugins/Extra.cpp"));
 
             Assert.EndsWith(" -s EXTRA=1", Emcc(build));
             Assert.Contains($"\n{build.Dir}/Assets/Plugins/Extra.cpp -DUNITY_WEBGL=1\n", Read(build, "ExampleGame.wasm"));
@@ -102,7 +92,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void EmbeddedResourcesPackOnlyMachineConfig()
         {
-            var data = Read(Build("{ \"useEmbeddedResources\": true }"), "ExampleGame.data");
+            var data = Read(ExampleBuild.Run("{ \"useEmbeddedResources\": true }"), "ExampleGame.data");
 
             Assert.Contains("Il2CppData/etc/mono/4.0/machine.config", data);
             Assert.Contains("Stand-in for Mono's machine.config", data);
