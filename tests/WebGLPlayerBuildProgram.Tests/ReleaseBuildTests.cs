@@ -108,9 +108,9 @@ namespace WebGLPlayerBuildProgram.Tests
             }
 
             const string comment = "UnityWeb Compressed Content (gzip)\0";
-            var marked = Mark("all", 0x04 | 0x08 | 0x10, "\u0002\0XYname\0old comment\0");
+            var marked = Mark("all", 0x04 | 0x08 | 0x10, "\u0002\0X\0name\0old comment\0");
             Assert.Equal(0x1c, marked[3]);
-            Assert.Equal("\u0002\0XYname\0" + comment, Encoding.Latin1.GetString(marked, 10, 9 + comment.Length));
+            Assert.Equal("\u0002\0X\0name\0" + comment, Encoding.Latin1.GetString(marked, 10, 9 + comment.Length));
             Assert.Equal(content, Decompress(new GZipStream(new MemoryStream(marked), CompressionMode.Decompress)));
 
             var error = Assert.Throws<InvalidDataException>(() => Mark("truncated", 0x04, "\u00ff\0XY"));
