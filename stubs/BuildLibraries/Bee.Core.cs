@@ -6,7 +6,6 @@ namespace Bee.Core
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
-    using System.Linq;
     using NiceIO;
 
     public enum DependencyKind
