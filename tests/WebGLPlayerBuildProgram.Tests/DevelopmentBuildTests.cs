@@ -65,7 +65,7 @@ namespace WebGLPlayerBuildProgram.Tests
         public void LoaderAndTemplateGetTheBuildsVariables()
         {
             var build = ExampleBuild.Run(
-                "{ \"templatePath\": \"%PWD%/Template\", \"templateCustomKeys\": [{ \"key\": \"GREETING\", \"value\": \"Hi 'there'\" }] }",
+                "{ \"templatePath\": \"%PWD%/Template\", \"backgroundImage\": \"Assets/background.png\", \"templateCustomKeys\": [{ \"key\": \"GREETING\", \"value\": \"Hi 'there'\" }] }",
                 prepare: dir =>
                 {
                     Directory.CreateDirectory($"{dir}/Template/Data");
@@ -73,12 +73,14 @@ namespace WebGLPlayerBuildProgram.Tests
                     File.WriteAllText($"{dir}/Template/index.html.meta", "guid: 1");
                     File.WriteAllText($"{dir}/Template/thumbnail.png", "png");
                     File.WriteAllText($"{dir}/Template/Data/logo.svg", "<svg>{{{ PRODUCT_NAME }}}</svg>");
+                    File.WriteAllText($"{dir}/Assets/background.png", "background");
                 });
 
             Assert.Equal("Example Game|ExampleGame.loader.js|Hi 'there'|1920", build.Text("Builds/ExampleGame/index.html"));
             Assert.Equal("<svg>{{{ PRODUCT_NAME }}}</svg>", build.Text("Builds/ExampleGame/Data/logo.svg"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/index.html.meta"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/thumbnail.png"));
+            Assert.Equal("background", File.ReadAllText(build.BuildFile("background.png")));
             var loader = File.ReadAllText(build.BuildFile("ExampleGame.loader.js"));
             Assert.Contains("dataUrl: \"Build/ExampleGame.data\"", loader);
             Assert.Contains("// Compressed files", loader);
