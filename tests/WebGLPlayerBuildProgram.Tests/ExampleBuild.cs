@@ -33,9 +33,6 @@ namespace WebGLPlayerBuildProgram.Tests
             input["PlayerBuildConfig"]["Development"] = development;
             foreach (var (key, value) in JsonNode.Parse(settings).AsObject())
                 input["WebGLPlayerBuildConfig"][key] = value.DeepClone();
-            input["PlayerBuildConfig"]["Development"] = development;
-            foreach (var (key, value) in JsonNode.Parse(settings).AsObject())
-                input["WebGLPlayerBuildConfig"][key] = value.DeepClone();
             changeInput?.Invoke(input);
             File.WriteAllText($"{Dir}/BuildInput.json", input.ToJsonString());
             prepare?.Invoke(Dir);
