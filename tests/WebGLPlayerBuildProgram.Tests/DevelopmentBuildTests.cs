@@ -55,7 +55,7 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void JspreTextStandsWhereThePlaceholderWas()
         {
-            var framework = File.ReadAllText(s_Example.BuildFile("ExampleGame.framework.js"));
+            var framework = s_Example.BuildText("ExampleGame.framework.js");
 
             Assert.DoesNotContain("USER_JSPRE_PLACEHOLDER", framework);
             Assert.Contains("\n// Runs before the framework starts.\nModule.exampleSetting = \"set by Config.jspre\"\n", framework);
@@ -80,8 +80,8 @@ namespace WebGLPlayerBuildProgram.Tests
             Assert.Equal("<svg>{{{ PRODUCT_NAME }}}</svg>", build.Text("Builds/ExampleGame/Data/logo.svg"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/index.html.meta"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/thumbnail.png"));
-            Assert.Equal("background", File.ReadAllText(build.BuildFile("background.png")));
-            var loader = File.ReadAllText(build.BuildFile("ExampleGame.loader.js"));
+            Assert.Equal("background", build.BuildText("background.png"));
+            var loader = build.BuildText("ExampleGame.loader.js");
             Assert.Contains("dataUrl: \"Build/ExampleGame.data\"", loader);
             Assert.Contains("// Compressed files", loader);
         }

@@ -60,6 +60,7 @@ namespace WebGLPlayerBuildProgram.Tests
         }
 
         public string BuildFile(string name) => $"{Dir}/Builds/ExampleGame/Build/{name}";
+        public string BuildText(string name) => File.ReadAllText(BuildFile(name));
         public string Text(string path) => File.ReadAllText($"{Dir}/{path}");
 
         static string FindRepo(string dir) => Directory.Exists($"{dir}/stubs/ExampleProject") ? dir : FindRepo(Path.GetDirectoryName(dir));

@@ -67,7 +67,7 @@ namespace WebGLPlayerBuildProgram.Tests
 
             var names = Directory.GetFiles($"{build.Dir}/Builds/ExampleGame/Build").Select(Path.GetFileName).ToArray();
             Assert.Equal(4, names.Length);
-            var loader = File.ReadAllText(build.BuildFile("ExampleGame.loader.js"));
+            var loader = build.BuildText("ExampleGame.loader.js");
             foreach (var extension in new[] { "data", "js", "wasm" })
                 Assert.Contains($"\"Build/{names.Single(name => Regex.IsMatch(name, $"^[0-9a-f]{{32}}\\.{extension}\\.unityweb$"))}\"", loader);
             Assert.Contains("decompressionFallback = \"Gzip\"", loader);
@@ -84,7 +84,7 @@ namespace WebGLPlayerBuildProgram.Tests
             var expected = Enumerable.Range(0, 4).OrderBy(index => original[index], StringComparer.CurrentCulture).Select(index => $"{index}={demangled[index]}");
             Assert.Equal(expected, JsonDocument.Parse(json).RootElement.EnumerateObject().Select(entry => $"{entry.Name}={entry.Value.GetString()}"));
             Assert.Contains(@"""caf\u00c3\u00a9""", json);
-            Assert.Contains("symbolsUrl: \"Build/ExampleGame.symbols.json.br\"", File.ReadAllText(s_Brotli.BuildFile("ExampleGame.loader.js")));
+            Assert.Contains("symbolsUrl: \"Build/ExampleGame.symbols.json.br\"", s_Brotli.BuildText("ExampleGame.loader.js"));
         }
 
         // GzipMarker's rules on headers that SevenZip does not write, tried in this process.

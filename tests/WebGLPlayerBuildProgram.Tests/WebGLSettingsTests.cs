@@ -9,8 +9,7 @@ namespace WebGLPlayerBuildProgram.Tests
     // Each WebGL setting, seen in the link's emcc line, the game assembly inside the code file, the data file and the loader.
     public class WebGLSettingsTests
     {
-        static string Read(ExampleBuild build, string file) => File.ReadAllText(build.BuildFile(file));
-        static string Emcc(ExampleBuild build) => Read(build, "ExampleGame.framework.js").Split('\n')[0];
+        static string Emcc(ExampleBuild build) => build.BuildText("ExampleGame.framework.js").Split('\n')[0];
 
         [Theory]
         [InlineData("None", true, "-s DISABLE_EXCEPTION_CATCHING=1", "\"EnableStacktrace\":false,\"EmitNullChecks\":false,\"EnableArrayBoundsCheck\":false")]
@@ -21,8 +20,8 @@ namespace WebGLPlayerBuildProgram.Tests
             var build = ExampleBuild.Run($"{{ \"exceptionMode\": \"{mode}\" }}");
 
             Assert.Contains(catching, Emcc(build));
-            Assert.Contains(checks, Read(build, "ExampleGame.wasm"));
-            var framework = Read(build, "ExampleGame.framework.js");
+            Assert.Contains(checks, build.BuildText("ExampleGame.wasm"));
+            var framework = build.BuildText("ExampleGame.framework.js");
             var order = new[] { "set by Config.jspre", "Module.preRun", "exceptions are disabled", "JS_Log", "Hello from Hello.jslib" }
                 .Select(text => framework.IndexOf(text)).Where(index => index >= 0).ToArray();
             Assert.Equal(logger ? 5 : 4, order.Length);
@@ -48,9 +47,9 @@ namespace WebGLPlayerBuildProgram.Tests
 
             Assert.Contains("-pthread", Emcc(build));
             Assert.Contains("-s ENVIRONMENT=web,worker -lidbfs.js -s DEMANGLE_SUPPORT=1 -s PTHREAD_POOL_SIZE=8 -s PROXY_TO_PTHREAD=0", Emcc(build));
-            Assert.Contains("library of modules_development_mt\n", Read(build, "ExampleGame.wasm"));
-            Assert.Contains("importScripts", Read(build, "ExampleGame.worker.js"));
-            Assert.Contains("workerUrl: \"Build/ExampleGame.worker.js\"", Read(build, "ExampleGame.loader.js"));
+            Assert.Contains("library of modules_development_mt\n", build.BuildText("ExampleGame.wasm"));
+            Assert.Contains("importScripts", build.BuildText("ExampleGame.worker.js"));
+            Assert.Contains("workerUrl: \"Build/ExampleGame.worker.js\"", build.BuildText("ExampleGame.loader.js"));
         }
 
         [Fact]
@@ -60,10 +59,10 @@ namespace WebGLPlayerBuildProgram.Tests
 
             Assert.Contains("--memory-init-file 1 ", Emcc(build));
             Assert.Contains("-s INITIAL_MEMORY=268435456 ", Emcc(build));
-            Assert.Contains("--toolchain=\"Emscripten asmjs", Read(build, "ExampleGame.mem"));
+            Assert.Contains("--toolchain=\"Emscripten asmjs", build.BuildText("ExampleGame.mem"));
             Assert.False(File.Exists(build.BuildFile("ExampleGame.wasm")));
-            Assert.Contains("codeUrl: \"Build/\"", Read(build, "ExampleGame.loader.js"));
-            Assert.Contains("useWasm: false", Read(build, "ExampleGame.loader.js"));
+            Assert.Contains("codeUrl: \"Build/\"", build.BuildText("ExampleGame.loader.js"));
+            Assert.Contains("useWasm: false", build.BuildText("ExampleGame.loader.js"));
         }
 
         [Theory]
@@ -75,7 +74,7 @@ namespace WebGLPlayerBuildProgram.Tests
             var build = ExampleBuild.Run(settings, development);
 
             Assert.StartsWith("// emcc " + optimisation, Emcc(build));
-            var code = Read(build, "ExampleGame.wasm");
+            var code = build.BuildText("ExampleGame.wasm");
             Assert.True(code.IndexOf("il2cpp --platform=WebGL") < code.IndexOf($"library of {modules}\n"));
         }
 
@@ -86,13 +85,13 @@ namespace WebGLPlayerBuildProgram.Tests
                 changeInput: input => input["Il2CppConfig"]["AdditionalCppFiles"] = new JsonArray("Assets/Plugins/Extra.cpp"));
 
             Assert.EndsWith(" -s EXTRA=1", Emcc(build));
-            Assert.Contains($"\n{build.Dir}/Assets/Plugins/Extra.cpp -DUNITY_WEBGL=1\n", Read(build, "ExampleGame.wasm"));
+            Assert.Contains($"\n{build.Dir}/Assets/Plugins/Extra.cpp -DUNITY_WEBGL=1\n", build.BuildText("ExampleGame.wasm"));
         }
 
         [Fact]
         public void EmbeddedResourcesPackOnlyMachineConfig()
         {
-            var data = Read(ExampleBuild.Run("{ \"useEmbeddedResources\": true }"), "ExampleGame.data");
+            var data = ExampleBuild.Run("{ \"useEmbeddedResources\": true }").BuildText("ExampleGame.data");
 
             Assert.Contains("Il2CppData/etc/mono/4.0/machine.config", data);
             Assert.Contains("Stand-in for Mono's machine.config", data);
