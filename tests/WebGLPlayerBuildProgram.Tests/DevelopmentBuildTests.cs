@@ -58,7 +58,8 @@ namespace WebGLPlayerBuildProgram.Tests
             var framework = s_Example.BuildText("ExampleGame.framework.js");
 
             Assert.DoesNotContain("USER_JSPRE_PLACEHOLDER", framework);
-            Assert.Contains("\n// Runs before the framework starts.\nModule.exampleSetting = \"set by Config.jspre\"\n", framework);
+            Assert.Contains("\n// Runs before the framework starts.\nModule.exampleSetting = \"set by Config.jspre\";\n" +
+                @"Module.escapeRegExp = function (text) { return text.replace(/[.*+?^${}()|[\]\\]/g, ""\\$&""); }" + "\n", framework);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace WebGLPlayerBuildProgram
             var fixedContent = Regex.Replace(
                 content,
                 @"Module\[""USER_JSPRE_PLACEHOLDER""\]\s?=\s?""USER_JSPRE_PLACEHOLDER"";",
-                jsprePluginScriptContent + "\n"
+                match => jsprePluginScriptContent + "\n"
             );
 
             context.Targets[0].WriteAllText(fixedContent);
