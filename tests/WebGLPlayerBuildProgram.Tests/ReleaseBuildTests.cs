@@ -63,13 +63,13 @@ namespace WebGLPlayerBuildProgram.Tests
         [Fact]
         public void FileNamesFollowTheFallbackAndHashSettings()
         {
-            var build = ExampleBuild.Run("{ \"compressionFormat\": \"Gzip\", \"decompressionFallback\": true, \"nameFilesAsHashes\": true }", false);
+            var build = ExampleBuild.Run("{ \"compressionFormat\": \"Gzip\", \"decompressionFallback\": true, \"nameFilesAsHashes\": true, \"threadsSupport\": true }", false);
 
-            var names = Directory.GetFiles($"{build.Dir}/Builds/ExampleGame/Build").Select(Path.GetFileName).ToArray();
-            Assert.Equal(4, names.Length);
+            var names = Directory.GetFiles($"{build.Dir}/Builds/ExampleGame/Build").Select(Path.GetFileName).Where(name => name != "ExampleGame.loader.js").ToArray();
+            Assert.Equal(new[] { "data", "js", "js", "wasm" }, names.Select(name => Regex.Match(name, @"^[0-9a-f]{32}\.(\w+)\.unityweb$").Groups[1].Value).Order());
             var loader = build.BuildText("ExampleGame.loader.js");
-            foreach (var extension in new[] { "data", "js", "wasm" })
-                Assert.Contains($"\"Build/{names.Single(name => Regex.IsMatch(name, $"^[0-9a-f]{{32}}\\.{extension}\\.unityweb$"))}\"", loader);
+            foreach (var name in names)
+                Assert.Contains($"\"Build/{name}\"", loader);
             Assert.Contains("decompressionFallback = \"Gzip\"", loader);
             Assert.DoesNotContain("// ", loader);
         }

@@ -413,7 +413,7 @@ namespace WebGLPlayerBuildProgram
             NPath filepath = $"{PlayerBuildFilesBasePath}.{outputName}";
             if (WebGlConfig.nameFilesAsHashes)
             {
-                var data = path.Exists() ? path.ReadAllBytes() : new byte[0];
+                var data = path.Exists() ? path.ReadAllBytes() : Encoding.UTF8.GetBytes(path.ToString());
                 var md5 = string.Join(string.Empty, m_Hash.ComputeHash(data).Select(b => b.ToString("x2")));
                 filepath = $"{filepath.Parent}/{md5}.{path.Extension}";
             }
