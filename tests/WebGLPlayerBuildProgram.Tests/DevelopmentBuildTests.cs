@@ -70,14 +70,14 @@ namespace WebGLPlayerBuildProgram.Tests
                 prepare: dir =>
                 {
                     Directory.CreateDirectory($"{dir}/Template/Data");
-                    File.WriteAllText($"{dir}/Template/index.html", "{{{ PRODUCT_NAME }}}|{{{ LOADER_FILENAME }}}|{{{ GREETING }}}|{{{ WIDTH * 2 }}}");
+                    File.WriteAllText($"{dir}/Template/index.html", "{{{ PRODUCT_NAME }}}|{{{ LOADER_FILENAME }}}|{{{ GREETING }}}|{{{ WIDTH * 2 }}}|{{{ BACKGROUND_FILENAME }}}");
                     File.WriteAllText($"{dir}/Template/index.html.meta", "guid: 1");
                     File.WriteAllText($"{dir}/Template/thumbnail.png", "png");
                     File.WriteAllText($"{dir}/Template/Data/logo.svg", "<svg>{{{ PRODUCT_NAME }}}</svg>");
                     File.WriteAllText($"{dir}/Assets/background.png", "background");
                 });
 
-            Assert.Equal("Example Game|ExampleGame.loader.js|Hi 'there'|1920", build.Text("Builds/ExampleGame/index.html"));
+            Assert.Equal("Example Game|ExampleGame.loader.js|Hi 'there'|1920|background.png", build.Text("Builds/ExampleGame/index.html"));
             Assert.Equal("<svg>{{{ PRODUCT_NAME }}}</svg>", build.Text("Builds/ExampleGame/Data/logo.svg"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/index.html.meta"));
             Assert.False(File.Exists($"{build.Dir}/Builds/ExampleGame/thumbnail.png"));

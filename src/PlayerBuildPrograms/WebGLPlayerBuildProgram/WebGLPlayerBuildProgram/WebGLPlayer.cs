@@ -571,7 +571,7 @@ namespace WebGLPlayerBuildProgram
             string buildSymbolsFilename =
                 !PlayerBuildConfig.Development && (WebGlConfig.debugSymbolMode == WebGLDebugSymbolMode.Minified)
                 ? m_BuildOutputFiles["symbols.json"].FileName : "";
-            string buildBackgroundFilename = !String.IsNullOrEmpty(WebGlConfig.backgroundImage) ? GetOutputFilePath(WebGlConfig.backgroundImage).FileName : "";
+            string buildBackgroundFilename = !String.IsNullOrEmpty(WebGlConfig.backgroundImage) ? new NPath(WebGlConfig.backgroundImage).FileName : "";
 
             var args = "";
             args += PreprocessorArgument("COMPANY_NAME", PlayerBuildConfig.CompanyName);
