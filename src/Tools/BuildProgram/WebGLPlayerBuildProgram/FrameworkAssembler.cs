@@ -24,11 +24,10 @@ namespace WebGLPlayerBuildProgram
             var source = (NPath)data.source;
 
             var jsprePluginScriptContent = new StringBuilder();
-            foreach (var jslib in data.jsprePlugins)
+            foreach (var jsprePlugin in data.jsprePlugins)
             {
-                var npath = (NPath)jslib;
                 jsprePluginScriptContent.Append(jsprePluginScriptContent.Length != 0 ? ";\n" : "").Append(
-                    npath.ReadAllText().Replace("\r\n", "\n").Trim().TrimEnd(';'));
+                    jsprePlugin.ToNPath().ReadAllText().Replace("\r\n", "\n").Trim().TrimEnd(';'));
             }
 
             var content = source.ReadAllText();
