@@ -330,7 +330,7 @@ namespace WebGLPlayerBuildProgram
         IEnumerable<NPath> SetupAssembleData()
         {
             m_DataFiles[$"{WebGLBuildToolsDir}/data/unity_default_resources"] = "Resources/unity_default_resources";
-            m_DataFiles[$"{PlayerBuildConfig.StagingArea + "/Data/Resources/unity_builtin_extra"}"] = "Data/Resources/unity_builtin_extra";
+            m_DataFiles[$"{PlayerBuildConfig.StagingArea}/Data/Resources/unity_builtin_extra"] = "Data/Resources/unity_builtin_extra";
             NPath dataTmp = new DataAssembler().Setup($"{m_Artifacts}/webgl.data", m_DataFiles);
             yield return SetupPostProcessBuildFile(dataTmp);
         }
