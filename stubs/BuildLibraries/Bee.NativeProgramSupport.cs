@@ -1,5 +1,6 @@
-// Stand-in for Bee.NativeProgramSupport, the editor's native program model. A program's link is one build action of
-// the Emscripten stand-in: it writes what the libraries and settings that it was handed make, as PLAN.md describes.
+// Stand-in for Bee.NativeProgramSupport, the editor's native program model. A program's link is one build action in
+// Emscripten's place: the script holds the emcc flags and the pre-js and JavaScript libraries, the wasm or mem file the
+// static libraries' bytes, the symbol map a line per static library, and the worker a plain worker script.
 namespace Bee.NativeProgramSupport
 {
     using System;
